@@ -110,7 +110,7 @@ namespace RevitAssemblyResolver
                     return null;
                 }
             }
-            Assembly ret = Assembly.LoadFrom(fullPath);
+            Assembly ret = LoadContextUtility.LoadAssembly(fullPath, args.RequestingAssembly);
             if(ret == null)
             {
                 throw new System.IO.FileLoadException(string.Format("Failed to load {0} from {1}.", name, m_RevitDir));
