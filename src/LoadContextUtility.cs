@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Loader;
-using AssemblyLoadContext = System.Runtime.Loader.AssemblyLoadContext;
 
 namespace RevitAssemblyResolver;
 
